@@ -356,12 +356,11 @@ namespace WindowsApplication1{
 								
 			}
 
-			// The background list also ends at 0xFFFF. When the list holds 64 entries, writing
-			// BGvalues[64] goes past the end of the array.
+			// The background list also ends at 0xFFFF, or after 64 entries like the foreground.
 			BGvalues[tilecount] = (ushort)RomReadWord();
 
 			//Gather the block mappings used in the background
-			while(BGvalues[tilecount] != 0xFFFF && tilecount < 64){
+			while(tilecount < 64 && BGvalues[tilecount] != 0xFFFF){
 
 				BGtiles[tilecount] = new Image[5];
 
@@ -409,7 +408,8 @@ namespace WindowsApplication1{
 
 				tilecount++;
 
-				BGvalues[tilecount] = (ushort)RomReadWord();
+				if(tilecount < 64)
+					BGvalues[tilecount] = (ushort)RomReadWord();
 
 			}
 

@@ -95,6 +95,17 @@ public class DataFunctionsTests {
 	}
 
 	[Fact]
+	public void LoadsSixtyFourBackgroundBlocks() {
+		DataFunctions data = Open(SyntheticRom.Write(), 1);
+		Assert.Equal(0, data.getFGTileCount());
+		Assert.Equal(64, data.getBGTileCount());
+		// Blocks 0-62 use only the skipped tile 2; block 63 is block A
+		Same(255, 64, 0, 0, Pixel(data.getBGTile(62, 0), 0, 0));
+		Same(255, 224, 0, 0, Pixel(data.getBGTile(63, 0), 0, 0));
+		data.Close();
+	}
+
+	[Fact]
 	public void DrawsSprites() {
 		DataFunctions data = Open(SyntheticRom.Write());
 		Image single = data.getSprite(0x81, 0);
