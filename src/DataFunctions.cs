@@ -908,8 +908,8 @@ namespace WindowsApplication1{
 
 		/// <summary>
 		/// Produces the format that DecompressBlock reads. The first pass splits the even bytes,
-		/// then the odd bytes, into runs of equal values, with buff2 holding the run length minus
-		/// one.
+		/// then the odd bytes, into runs of equal values of at most 129, with buff2 holding the
+		/// run length minus one.
 		/// </summary>
 		public static byte[] CompressBlock(byte[] block){
 
@@ -921,6 +921,7 @@ namespace WindowsApplication1{
 			int total = 0;
 			byte currByte = 0;
 			int buffTotal = 0;
+			int half = 0;
 
 			for(int i = 0; i < 2; i++){
 				for(int j = i; j < 512; j += 2){
@@ -929,7 +930,7 @@ namespace WindowsApplication1{
 					if(j < 2)
 						currByte = block[j];
 						//case 2: if current byte != arraybyte, start another buffer
-					else if(block[j] != currByte){
+					else if(block[j] != currByte || buffTotal == 128){
 						buff1[total] = currByte;
 						buff2[total] = (byte)buffTotal;
 						total++;
@@ -945,10 +946,15 @@ namespace WindowsApplication1{
 
 				buffTotal = 0;
 				total++;
+				if(i == 0)
+					half = total;
 
 			}
 
 			buffTotal = 0;
+
+			//A non-zero word marks the compressed form
+			compData.Add((byte)0x00);compData.Add((byte)0x01);
 
 			//We'll either have to write data to compressed block or literal data to the buffer
 			//Literal bytes are gathered in a buffer and written as one block before the next run
@@ -956,6 +962,14 @@ namespace WindowsApplication1{
 			for(int i = 0; i < total; i++){
 				//In each case we could either write the latest part as literal data or store in rle format
 				//we only use rle format if it would save space
+
+				//A literal stretch holds at most 128 bytes, and the even bytes' stretch ends with them
+				if(buffTotal != 0 && (buffTotal + buff2[i] >= 128 || i == half)){
+					compData.Add((byte)(buffTotal-1));
+					compData.AddRange(compBuff);
+					compBuff = new ArrayList();
+					buffTotal = 0;
+				}
 
 				if(buff2[i] > 0){ //split literal into a new one
 					// A run of two bytes next to literals costs as much as two literals, so it is

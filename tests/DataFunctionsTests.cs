@@ -217,4 +217,33 @@ public class DataFunctionsTests {
 		Assert.Equal(new byte[] { 0x80, 0x03, 0x00, 0x03 }, new ArraySegment<byte>(blocks, 64*512, 4));
 		Assert.Equal(new byte[] { 0x80, 0x01, 0x00, 0x01 }, new ArraySegment<byte>(blocks, 65*512, 4));
 	}
+
+	[Fact]
+	public void CompressedBlocksReadBack() {
+		byte[][] blocks = { new byte[512], new byte[512], new byte[512] };
+		for(int k = 0; k < 256; k++) {
+			blocks[0][2*k] = 0x80;
+			// Even bytes: a run of 150, then literals; odd bytes: 200 literals, then a run
+			blocks[1][2*k] = k < 150 ? (byte)0 : (byte)(k*3);
+			blocks[1][2*k + 1] = k < 200 ? (byte)(k*5 + 1) : (byte)0x20;
+		}
+		new Random(1).NextBytes(blocks[2]);
+
+		string file = SyntheticRom.Write();
+		byte[] rom = File.ReadAllBytes(file);
+		int[] sizes = new int[3];
+		for(int i = 0; i < 3; i++) {
+			byte[] packed = DataFunctions.CompressBlock(blocks[i]);
+			sizes[i] = packed.Length;
+			SyntheticRom.Put(rom, 0x40000 + i*0x400, packed);
+		}
+		File.WriteAllBytes(file, rom);
+
+		Assert.True(sizes[0] < 514 && sizes[1] < 514);
+		Assert.Equal(514, sizes[2]);
+		DataFunctions data = new DataFunctions(file, "");
+		for(int i = 0; i < 3; i++)
+			Assert.Equal(blocks[i], data.DecompressBlock(0x40000, i*0x400));
+		data.Close();
+	}
 }
