@@ -308,18 +308,20 @@ namespace WindowsApplication1{
 						Image tmp;
 						Graphics graphics = Graphics.FromImage(FGtiles[tilecount][j]);
 
-						tmp = (Bitmap)alltiles[tile].Clone();
+						if(alltiles[tile] != null){
+							tmp = (Bitmap)alltiles[tile].Clone();
 
-						//For the given palette line, set that tile's palette
-						tmp.Palette = setPals[levelPals[j]][palette];
-						if(h && v)
-							tmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
-						else if(h)
-							tmp.RotateFlip(RotateFlipType.RotateNoneFlipX);
-						else if(v)
-							tmp.RotateFlip(RotateFlipType.Rotate180FlipX);
+							//For the given palette line, set that tile's palette
+							tmp.Palette = setPals[levelPals[j]][palette];
+							if(h && v)
+								tmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
+							else if(h)
+								tmp.RotateFlip(RotateFlipType.RotateNoneFlipX);
+							else if(v)
+								tmp.RotateFlip(RotateFlipType.Rotate180FlipX);
 
-						graphics.DrawImage(tmp, (i%16)*8, (i/16)*8, 8, 8);
+							graphics.DrawImage(tmp, (i%16)*8, (i/16)*8, 8, 8);
+						}
 
 						// With shadow mode on, low-priority foreground cells are darkened to match
 						// how they appear in the game.
@@ -445,6 +447,8 @@ namespace WindowsApplication1{
 
 					for(tilecount = 0; tilecount < width*height; tilecount++){
 
+						if(alltiles[tiles + tilecount] == null)
+							continue;
 						Image tmp = (Bitmap)alltiles[tiles + tilecount].Clone();
 						tmp.Palette = setPals[levelPals[k]][bankSpritePalLines[i]];
 						// Sprite tiles run column by column, so tile n sits at column n/height and

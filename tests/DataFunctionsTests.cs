@@ -61,6 +61,18 @@ public class DataFunctionsTests {
 		Assert.Equal(2, data.getFGTileCount());
 		Assert.Equal(2, data.getBGTileCount());
 		data.Close();
+
+		// A foreground cell or a sprite on the skipped tile 2 is left blank
+		string file = SyntheticRom.Write();
+		byte[] rom = File.ReadAllBytes(file);
+		SyntheticRom.Put(rom, 0x23000, 0x02, 0x0E, 0xFF, 0xFF);
+		SyntheticRom.Put(rom, 0x1300B, 2);
+		File.WriteAllBytes(file, rom);
+		data = Open(file);
+		Same(127, 0, 0, 0, Pixel(data.getFGTile(0, 0), 0, 0));
+		Assert.Equal(0, Pixel(data.getSprite(0x81, 0), 0, 0).A);
+		Assert.Equal(255, Pixel(data.getSprite(0x81, 0), 8, 0).A);
+		data.Close();
 	}
 
 	[Fact]
