@@ -321,13 +321,15 @@ namespace WindowsApplication1{
 								tmp.RotateFlip(RotateFlipType.Rotate180FlipX);
 
 							graphics.DrawImage(tmp, (i%16)*8, (i/16)*8, 8, 8);
+							tmp.Dispose();
 						}
 
 						// With shadow mode on, low-priority foreground cells are darkened to match
 						// how they appear in the game.
 						if(!masked && shadow_enabled)
-							graphics.FillRectangle(new SolidBrush(Color.FromArgb(127, Color.Black)), (i%16)*8, (i/16)*8, 8, 8);
-						
+							using(SolidBrush shade = new SolidBrush(Color.FromArgb(127, Color.Black)))
+								graphics.FillRectangle(shade, (i%16)*8, (i/16)*8, 8, 8);
+						graphics.Dispose();
 					}
 				}
 
@@ -378,6 +380,7 @@ namespace WindowsApplication1{
 					Color temp = Color.FromArgb(255, (setPals[levelPals[j]][0]).Entries[0]);
 
 					graph.FillRectangle(new SolidBrush(temp), 0, 0, 128, 128);
+					graph.Dispose();
 				}
 
 				for(int i = 0; i < 256; i++){
@@ -404,7 +407,9 @@ namespace WindowsApplication1{
 								tmp.RotateFlip(RotateFlipType.Rotate180FlipX);
 
 							graphics.DrawImage(tmp, (i%16)*8, (i/16)*8, 8, 8);
+							tmp.Dispose();
 						}
+						graphics.Dispose();
 					}
 				}
 
@@ -454,7 +459,9 @@ namespace WindowsApplication1{
 						// Sprite tiles run column by column, so tile n sits at column n/height and
 						// row n%height.
 						graph.DrawImage(tmp, (tilecount/height)*8, (tilecount%height)*8);
+						tmp.Dispose();
 					}
+					graph.Dispose();
 
 					if(h && v)
 						bank.RotateFlip(RotateFlipType.Rotate180FlipNone);
