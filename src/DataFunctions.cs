@@ -919,16 +919,16 @@ namespace WindowsApplication1{
 
 		/// <summary>
 		/// Produces the format that DecompressBlock reads. The first pass splits the even bytes,
-		/// then the odd bytes, into runs of equal values of at most 129, with buff2 holding the
+		/// then the odd bytes, into runs of equal values of at most 129, with runLengths holding the
 		/// run length minus one.
 		/// </summary>
 		public static byte[] CompressBlock(byte[] block){
 
-			byte[] buff1 = new byte[512];
-			byte[] buff2 = new byte[512];
+			byte[] runValues = new byte[512];
+			byte[] runLengths = new byte[512];
 
 			ArrayList compData = new ArrayList();
-			ArrayList compBuff = new ArrayList();
+			ArrayList literals = new ArrayList();
 			int total = 0;
 			byte currByte = 0;
 			int buffTotal = 0;
@@ -942,8 +942,8 @@ namespace WindowsApplication1{
 						currByte = block[j];
 						//case 2: if current byte != arraybyte, start another buffer
 					else if(block[j] != currByte || buffTotal == 128){
-						buff1[total] = currByte;
-						buff2[total] = (byte)buffTotal;
+						runValues[total] = currByte;
+						runLengths[total] = (byte)buffTotal;
 						total++;
 
 						currByte = block[j];
@@ -952,8 +952,8 @@ namespace WindowsApplication1{
 					//case 3: byte == currByte, extend the current run
 					else {	buffTotal++;	}
 				}
-				buff1[total] = currByte;
-				buff2[total] = (byte)buffTotal;
+				runValues[total] = currByte;
+				runLengths[total] = (byte)buffTotal;
 
 				buffTotal = 0;
 				total++;
@@ -975,22 +975,22 @@ namespace WindowsApplication1{
 				//we only use rle format if it would save space
 
 				//A literal stretch holds at most 128 bytes, and the even bytes' stretch ends with them
-				if(buffTotal != 0 && (buffTotal + buff2[i] >= 128 || i == half)){
+				if(buffTotal != 0 && (buffTotal + runLengths[i] >= 128 || i == half)){
 					compData.Add((byte)(buffTotal-1));
-					compData.AddRange(compBuff);
-					compBuff = new ArrayList();
+					compData.AddRange(literals);
+					literals = new ArrayList();
 					buffTotal = 0;
 				}
 
-				if(buff2[i] > 0){ //split literal into a new one
+				if(runLengths[i] > 0){ //split literal into a new one
 					// A run of two bytes next to literals costs as much as two literals, so it is
 					// added to the literal buffer to avoid an extra count byte.
-					if(buff2[i] == 1){//only viable to split runlength pairs
+					if(runLengths[i] == 1){//only viable to split runlength pairs
 						//if one of the surrounding numbers is rle we don't do it
-						if(buff2[i+1] == 0 || (i > 0 && buff2[i-1] == 0)){//neighbouring byte is a literal
+						if(runLengths[i+1] == 0 || (i > 0 && runLengths[i-1] == 0)){//neighbouring byte is a literal
 							//so we append to the literal buffer and continue
-							compBuff.Add(buff1[i]);
-							compBuff.Add(buff1[i]);
+							literals.Add(runValues[i]);
+							literals.Add(runValues[i]);
 							buffTotal+=2;
 							continue;
 						}
@@ -999,24 +999,24 @@ namespace WindowsApplication1{
 					if(buffTotal != 0){
 						//write it to the data
 						compData.Add((byte)(buffTotal-1));
-						compData.AddRange(compBuff);
+						compData.AddRange(literals);
 						//reset buffer
-						compBuff = new ArrayList();
+						literals = new ArrayList();
 						buffTotal = 0;
 					}
 					//else output to array
-					compData.Add((byte)-buff2[i]);
-					compData.Add(buff1[i]);
+					compData.Add((byte)-runLengths[i]);
+					compData.Add(runValues[i]);
 				}
 				else { //otherwise add data to the buffer
-					compBuff.Add(buff1[i]);
+					literals.Add(runValues[i]);
 					buffTotal++;
 				}
 			}
 
 			if(buffTotal > 0){
 				compData.Add((byte)(buffTotal-1));
-				compData.AddRange(compBuff);
+				compData.AddRange(literals);
 			}
 
 			// If compression gives no saving over the 514-byte raw form, a zero word plus the raw
