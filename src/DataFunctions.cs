@@ -297,7 +297,7 @@ namespace WindowsApplication1{
 
 					// Each cell is a 2-byte tile word: bit 7 priority, bits 5-6 palette line, bit
 					// 4 vertical flip, bit 3 horizontal flip, and 11 bits of tile index.
-					bool masked = (FGblocks[tilecount][i*2] & 0x80) != 0x00;
+					bool priority = (FGblocks[tilecount][i*2] & 0x80) != 0x00;
 					bool h = (FGblocks[tilecount][i*2] & 0x08) != 0x00,
 						v = (FGblocks[tilecount][i*2] & 0x10) != 0x00;
 					byte palette = (byte)((FGblocks[tilecount][i*2] & 0x60) >> 5);
@@ -326,7 +326,7 @@ namespace WindowsApplication1{
 
 						// With shadow mode on, low-priority foreground cells are darkened to match
 						// how they appear in the game.
-						if(!masked && shadow_enabled)
+						if(!priority && shadow_enabled)
 							using(SolidBrush shade = new SolidBrush(Color.FromArgb(127, Color.Black)))
 								graphics.FillRectangle(shade, (i%16)*8, (i/16)*8, 8, 8);
 						graphics.Dispose();
