@@ -493,10 +493,9 @@ namespace WindowsApplication1{
 						for(int k = 0; k < 4; k++){
 
 							int xmin, xmin2, ymin, ymin2;
-							int xmax2, ymax2;
+							int mergedWidth, mergedHeight;
 
 							xmin = xmin2 = ymin = ymin2 = 1024;
-							xmax2 = ymax2 = 64;
 							for(int loop = tilecount; loop <= total; loop++){
 								if(loop > tilecount){
 									if(bankSpriteHShifts[i+loop] < xmin2){
@@ -519,20 +518,20 @@ namespace WindowsApplication1{
 							// farther right or bottom edge of this sprite and the next one.
 							if(bankSpriteHShifts[i + tilecount] + bankSpriteImages[0][i + tilecount].Width
 								> bankSpriteHShifts[i + tilecount + 1] + bankSpriteImages[0][i + tilecount + 1].Width)
-								xmax2 =
+								mergedWidth =
 									bankSpriteHShifts[i + tilecount] + bankSpriteImages[0][i + tilecount].Width - xmin;
 							else
-								xmax2 =
+								mergedWidth =
 									bankSpriteHShifts[i + tilecount + 1] + bankSpriteImages[0][i + tilecount + 1].Width - xmin;
 							if(bankSpriteVShifts[i + tilecount] + bankSpriteImages[0][i + tilecount].Height
 								> bankSpriteVShifts[i + tilecount + 1] + bankSpriteImages[0][i + tilecount + 1].Height)
-								ymax2 =
+								mergedHeight =
 									bankSpriteVShifts[i + tilecount] + bankSpriteImages[0][i + tilecount].Height - ymin;
 							else
-								ymax2 =
+								mergedHeight =
 									bankSpriteVShifts[i + tilecount + 1] + bankSpriteImages[0][i + tilecount + 1].Height - ymin;
 
-							Bitmap nextimg = new Bitmap(xmax2, ymax2);
+							Bitmap nextimg = new Bitmap(mergedWidth, mergedHeight);
 
 							Graphics g = Graphics.FromImage(nextimg);
 
