@@ -1159,8 +1159,7 @@ namespace WindowsApplication1{
 		}
 
 		private int RomReadInt(){
-			int temp = ((ROM.ReadByte() << 24) + (ROM.ReadByte() << 16) + (ROM.ReadByte() << 8)+ROM.ReadByte());
-			return temp;
+			return ((ROM.ReadByte() << 24) + (ROM.ReadByte() << 16) + (ROM.ReadByte() << 8)+ROM.ReadByte());
 		}
 
 		#endregion
