@@ -122,13 +122,13 @@ namespace WindowsApplication1{
 		///Call whenever a new level set is loaded, to get available levels
 		///</summary>
 		///<returns>number of levels in that set, 0 for failure</returns>
-		public int LoadLevelSet(int levels){
+		public int LoadLevelSet(int levelSet){
 
 			if(jVersion)
-				superHeaderLoc = jOffset[levels];
+				superHeaderLoc = jOffset[levelSet];
 			else if(bVersion)
-				superHeaderLoc = bOffset[levels];
-			else superHeaderLoc = uOffset[levels];
+				superHeaderLoc = bOffset[levelSet];
+			else superHeaderLoc = uOffset[levelSet];
 
 			ROM.Seek(superHeaderLoc,SeekOrigin.Begin);
 			
@@ -163,7 +163,7 @@ namespace WindowsApplication1{
 
 			ROM.Read(levelHeaders, 0, numLevels * 0x28);
 
-			currSet = levels;
+			currSet = levelSet;
 
 			//Load level 8x8 tiles
 			ROM.Seek(levelGFXLoc, SeekOrigin.Begin);
